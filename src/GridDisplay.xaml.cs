@@ -55,7 +55,7 @@ namespace VampiresVSWerewolves
             if (pas == 0)
                 return;
 
-            Pen penNoir = new Pen(Brushes.White, 1);
+            Pen penNoir = new Pen(Brushes.Black, 1);
 
             for (int y = 0; y < grille.RowsCount; ++y)
             {

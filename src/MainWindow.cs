@@ -776,21 +776,22 @@ namespace VampiresVSWerewolves
             }
             #endregion
 
-            // On affiche le résultat
+            // On affiche le résultat (coup vaut déjà MAX_COUPS si la boucle est allée jusqu'au bout)
+            int nbCoups = Math.Min(coup + 1, MAX_COUPS);
             switch (vainqueur) {
                 case Species.None:
                     GrilleDisplay.Dispatcher.Invoke(new Action(() =>
-                    MessageBox.Show(this, String.Format("Match nul en {0} coups", coup + 1), _dlgBoxTitle)), null);
+                    MessageBox.Show(this, String.Format("Match nul en {0} coups", nbCoups), _dlgBoxTitle)), null);
                     break;
 
                 case Species.Vampires:
                     GrilleDisplay.Dispatcher.Invoke(new Action(() =>
-                    MessageBox.Show(this, String.Format("Victoire des vampires en {0} coups", coup + 1), _dlgBoxTitle)), null);
+                    MessageBox.Show(this, String.Format("Victoire des vampires en {0} coups", nbCoups), _dlgBoxTitle)), null);
                     break;
 
                 case Species.WereWolves:
                     GrilleDisplay.Dispatcher.Invoke(new Action(() =>
-                    MessageBox.Show(this, String.Format("Victoire des loups garous en {0} coups", coup + 1), _dlgBoxTitle)), null);
+                    MessageBox.Show(this, String.Format("Victoire des loups garous en {0} coups", nbCoups), _dlgBoxTitle)), null);
                     break;
 
                 default:
