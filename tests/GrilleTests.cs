@@ -29,8 +29,10 @@ namespace VampiresVSWerewolves
         /// </summary>
         static Grille Carte(string éléments)
         {
+            string path = Fichier("<?xml version=\"1.0\"?>\n<Map Rows=\"3\" Columns=\"3\">" + éléments + "</Map>");
             Grille g = new Grille();
-            g.Open(Fichier("<?xml version=\"1.0\"?>\n<Map Rows=\"3\" Columns=\"3\">" + éléments + "</Map>"));
+            g.Open(path);
+            File.Delete(path);
             return g;
         }
 
@@ -81,7 +83,9 @@ namespace VampiresVSWerewolves
         [InlineData("<?xml version=\"1.0\"?>\n<Map Rows=\"3\" Columns=\"3\">" + V4_W2 + "<Vampires X=\"1\" Y=\"1\" Count=\"2\"/></Map>", typeof(Exception))]
         public void Open_rejette_une_carte_invalide(string contenu, Type attendue)
         {
-            Assert.Throws(attendue, () => new Grille().Open(Fichier(contenu)));
+            string path = Fichier(contenu);
+            Assert.Throws(attendue, () => new Grille().Open(path));
+            File.Delete(path);
         }
 
         #endregion
