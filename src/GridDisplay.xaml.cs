@@ -38,7 +38,7 @@ namespace VampiresVSWerewolves
         /// </summary>
         private void MiseALEchelle()
         {
-            pas = Math.Min(Convert.ToInt32(ActualHeight / grille.RowsCount), Convert.ToInt32(ActualWidth / grille.ColumnsCount));
+            pas = Math.Min((int)(ActualHeight / grille.RowsCount), (int)(ActualWidth / grille.ColumnsCount));
             offsetH = Convert.ToInt32((ActualWidth - grille.ColumnsCount * pas) / 2);
             offsetV = Convert.ToInt32((ActualHeight - grille.RowsCount * pas) / 2);
         }

@@ -148,8 +148,8 @@ namespace VampiresVSWerewolves
         private List<Coord> coordonnéesHumansHomes;
         private Coord[] tabHumansHome = null;
         /// <summary>
-        /// The array is cached and rebuilt only after SetHome adds a humans' home and drops the
-        /// cache.
+        /// The array is cached and rebuilt only after SetHome adds a humans' home or Open loads a
+        /// map, either of which drops the cache.
         /// </summary>
         public Coord[] HumansHomesCoordinates
         {
@@ -273,6 +273,9 @@ namespace VampiresVSWerewolves
             }
         }
 
+        // One generator for all battles, so that battles close in time don't draw the same sequence.
+        private static Random rand = new Random();
+
         /// <summary>
         /// A utiliser en cas de bataille aléatoire uniquement 
         /// </summary>
@@ -286,11 +289,10 @@ namespace VampiresVSWerewolves
                 throw new ArgumentException("Impossible d'avoir des attaquants de ce type là");
             if ((attaqués == Species.Humans && (nbAttaquants >= TIMES_NUMEROUS_HUMANS * nbAttaqués)) || (attaqués != Species.Humans && (nbAttaquants >= TIMES_NUMEROUS_MONSTERS * nbAttaqués)))
                 throw new ArgumentException("Ce ne devrait pas être une bataille aléatoire");
-            Random rand = new Random();
             double probabilitéPerte = 0.0;
-            // Chance that each survivor of the winning side dies. Against humans it is
-            // attackers/defenders, e.g. 3 against 5 gives 0.6; against monsters it is two thirds
-            // of the ratio, e.g. 4 against 4 gives about 0.67.
+            // Chance that the attackers win, and that each survivor of the winning side dies.
+            // Against humans it is attackers/defenders, e.g. 3 against 5 gives 0.6; against
+            // monsters it is two thirds of the ratio, e.g. 4 against 4 gives about 0.67.
             if (attaqués == Species.Humans)
                 probabilitéPerte = (double)nbAttaquants / (double)nbAttaqués;
             else
@@ -300,9 +302,9 @@ namespace VampiresVSWerewolves
             byte nbGagnant = 0, nbBattu = 0;
             double nb = rand.NextDouble();
 
-            // The larger side wins, with ties going to the attackers, and the whole losing side is
+            // The attackers win when the draw falls below that chance, and the whole losing side is
             // removed from its total.
-            if (nbAttaquants >= nbAttaqués)
+            if (nb < probabilitéPerte)
             {
                 espèceGagnante = attaquants;
                 nbGagnant = nbAttaquants;
@@ -483,6 +485,8 @@ namespace VampiresVSWerewolves
             // Map attributes may appear in any order; an unknown attribute rejects the file.
             Cells = new Cell[colonnes, lignes];
             coordonnéesHumansHomes = new List<Coord>();
+            tabHumansHome = null;
+            HumansCount = VampiresCount = WerewolvesCount = 0;
             for (int i = 0; i < colonnes; ++i)
                 for (int j = 0; j < lignes; ++j)
                     Cells[i, j] = new Cell();

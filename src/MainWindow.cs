@@ -158,7 +158,8 @@ namespace VampiresVSWerewolves
                 this.Grille.Open(path);
             }
             catch (Exception) {
-                this.Close();                
+                this.Close();
+                return;
             }
 
             GrilleDisplay.SetGrid(this.Grille);
@@ -253,10 +254,16 @@ namespace VampiresVSWerewolves
                     }
 
                     if (save && savePartie != null) {
-                        // On sauvegarde le fichier de partie
+                        // On sauvegarde le fichier de partie, une fois par partie et avec l'entête
                         savePartie.Dispose();
                         savePartie = new StreamWriter(String.Format("partie_{0}.txt", DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss")));
                         savePartie.AutoFlush = true;
+                        savePartie.WriteLine("# Configuration du serveur");
+                        savePartie.WriteLine("# Merci de mettre à jour le fichir de config avec ces paramètres");
+                        savePartie.WriteLine("# Carte = {0}", ConfigurationManager.AppSettings["map"]);
+                        savePartie.WriteLine("# Coups = {0}", MAX_COUPS);
+                        savePartie.WriteLine("# Nb joueurs = {0}", NB_PLAYERS);
+                        save = false;
                     }
 
                     // La connexion du serveur au client est faite
@@ -283,6 +290,11 @@ namespace VampiresVSWerewolves
                     // On attend la fin de l'initialisation du joueur
                     t.Join();
 
+                    // Si le client n'a pas suivi le protocole, on attend un autre joueur à cette place
+                    if (players[i] == null) {
+                        i--;
+                    }
+
                 }
 
                 // On lance le thread qui gère l'aspect partie
@@ -293,6 +305,10 @@ namespace VampiresVSWerewolves
                 routinePartie.Join();       // Attend que la partie soit terminée sans erreur ou l'un des participants quitte
 
                 save = true;
+
+                // La partie suivante repart de la carte
+                Grille.Open(ConfigurationManager.AppSettings["map"]);
+                GrilleDisplay.Dispatcher.Invoke(new Action(() => GrilleDisplay.InvalidateVisual()), null);
             }
         }
 
@@ -347,7 +363,10 @@ namespace VampiresVSWerewolves
                 }
             }
             else {
-                throw new IOException("Erreur de protocole, attendu: NME");
+                // Erreur de protocole, attendu: NME : on ferme ce client et sa place reste libre
+                players[indicePlayer] = null;
+                socket.Close();
+                return;
             }
 
             #endregion
@@ -458,6 +477,8 @@ namespace VampiresVSWerewolves
             // Bloc de déplacement
             Dictionary<Coord, int> dep = new Dictionary<Coord, int>();
 
+            // La durée de la partie repart de zéro
+            Durée = TimeSpan.Zero;
             Timer.Start();
 
             // Les échanges de la routine
@@ -725,9 +746,11 @@ namespace VampiresVSWerewolves
             Timer.Stop();
 
             // On arrete les animations
-            for (int i = 0; i < Storyboards.Length; i++) {
-                Storyboards[i].Stop(this);
-            }
+            this.Dispatcher.Invoke(new Action(() => {
+                for (int i = 0; i < Storyboards.Length; i++) {
+                    Storyboards[i].Stop(this);
+                }
+            }), null);
 
             // S'il n'y a pas de vainqueur, on compare le nb de la pop
             if ((byte)vainqueur == 0) {
@@ -746,7 +769,12 @@ namespace VampiresVSWerewolves
             for (int i = 0; i < NB_PLAYERS; i++) {
                 // On notifie la donnée au client
                 if (players[i] != null && players[i].Connected) {
-                    players[i].Send(finMsg);
+                    try {
+                        players[i].Send(finMsg);
+                    }
+                    catch (SocketException) {
+                        // Le joueur est déjà parti
+                    }
                 }
             }
 
@@ -763,13 +791,18 @@ namespace VampiresVSWerewolves
             for (int i = 0; i < NB_PLAYERS; i++) {
                 // On notifie la donnée au client
                 if (players[i] != null && players[i].Connected) {
-                    players[i].Send(byeMsg);
+                    try {
+                        players[i].Send(byeMsg);
+                    }
+                    catch (SocketException) {
+                        // Le joueur est déjà parti
+                    }
                 }
             }
 
             for (int i = 0; i < NB_PLAYERS; i++) {
                 // On ferme la connexion du client
-                if (players[i] != null && players[i].Connected) {
+                if (players[i] != null) {
                     players[i].Close();
                     players[i].Dispose();
                 }

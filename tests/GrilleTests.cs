@@ -60,7 +60,9 @@ namespace VampiresVSWerewolves
         [Fact]
         public void Open_charge_la_carte_livrée()
         {
-            Grille g = new Grille();
+            // Comme pour une nouvelle partie, la carte est rechargée sur un plateau déjà joué
+            Grille g = Carte(V4_W2 + "<Humans X=\"0\" Y=\"1\" Count=\"3\"/>");
+            Assert.Single(g.HumansHomesCoordinates);
             g.Open("map.xml");
             Assert.Equal(5, g.RowsCount);
             Assert.Equal(6, g.ColumnsCount);
@@ -74,6 +76,11 @@ namespace VampiresVSWerewolves
             Assert.Equal(3, g.Cells[5, 0].Occurrences);
             Assert.True(g.Cells[5, 4].IsWereWolvessHome);
             TotauxCohérents(g);
+
+            string path = Fichier("<?xml version=\"1.0\"?>\n<Map Rows=\"3\" Columns=\"3\">" + V4_W2 + "</Map>");
+            g.Open(path);
+            File.Delete(path);
+            Assert.Empty(g.HumansHomesCoordinates);
         }
 
         [Theory]
@@ -132,22 +139,35 @@ namespace VampiresVSWerewolves
         }
 
         /// <summary>
-        /// 3 des 5 vampires attaquent sous le seuil ; quel que soit le tirage, le camp le plus nombreux
-        /// (les attaquants en cas d'égalité) garde la case avec au plus son nombre, et l'autre perd
-        /// tous ses pions engagés.
+        /// 3 des 5 vampires attaquent sous le seuil : le tirage fait gagner l'un ou l'autre camp, qui
+        /// garde la case avec au plus son nombre, et l'autre perd tous ses pions engagés.
         /// </summary>
         [Theory]
-        [InlineData("Werewolves", 3, Species.Vampires, Species.WereWolves, 0)]
-        [InlineData("Humans", 4, Species.Humans, Species.Vampires, 2)]
-        public void Move_bataille_aléatoire(string défenseurs, int nbDéfenseurs, Species gagnante, Species battue, int resteBattu)
+        [InlineData("Werewolves", 3, Species.WereWolves)] // égalité
+        [InlineData("Humans", 4, Species.Humans)]
+        public void Move_bataille_aléatoire(string défenseurs, int nbDéfenseurs, Species espèce)
         {
-            Grille g = Carte(string.Format("<Vampires X=\"0\" Y=\"1\" Count=\"5\"/><{0} X=\"1\" Y=\"1\" Count=\"{1}\"/>", défenseurs, nbDéfenseurs));
-            g.Move(Species.Vampires, new Coord(0, 1), new Coord(1, 1), 3);
-            Grille.Cell lieu = g.Cells[1, 1];
-            Assert.True(lieu.IsEmpty || lieu.Content == gagnante);
-            Assert.InRange(lieu.Occurrences, 0, Math.Max(3, nbDéfenseurs));
-            Assert.Equal(resteBattu, Somme(g, battue));
-            TotauxCohérents(g);
+            var gagnants = new HashSet<Species>();
+            for (int essai = 0; essai < 200; essai++)
+            {
+                Grille g = Carte(string.Format("<Vampires X=\"0\" Y=\"1\" Count=\"5\"/><{0} X=\"1\" Y=\"1\" Count=\"{1}\"/>", défenseurs, nbDéfenseurs));
+                g.Move(Species.Vampires, new Coord(0, 1), new Coord(1, 1), 3);
+                Grille.Cell lieu = g.Cells[1, 1];
+                gagnants.Add(lieu.Content);
+                if (lieu.Content == Species.Vampires)
+                {
+                    Assert.InRange(lieu.Occurrences, 1, 3);
+                    Assert.Equal(0, Somme(g, espèce));
+                }
+                else if (lieu.Content == espèce)
+                {
+                    Assert.InRange(lieu.Occurrences, 1, nbDéfenseurs);
+                    Assert.Equal(2, g.VampiresCount);
+                }
+                TotauxCohérents(g);
+            }
+            Assert.Subset(new HashSet<Species> { Species.None, Species.Vampires, espèce }, gagnants);
+            Assert.Superset(new HashSet<Species> { Species.Vampires, espèce }, gagnants);
         }
 
         [Fact]
