@@ -79,7 +79,7 @@ namespace VampiresVSWerewolves
 
             public bool IsHumansHome { get { return Type == CellType.HumansHome; } }
             public bool IsVampiresHome { get { return Type == CellType.VampiresHome; } }
-            public bool IsWereWolvessHome { get { return Type == CellType.WereWolvesHome; } }
+            public bool IsWereWolvesHome { get { return Type == CellType.WereWolvesHome; } }
             public bool IsEmpty { get { return Content == Species.None; } }
 
             public Cell()
@@ -281,7 +281,7 @@ namespace VampiresVSWerewolves
         /// </summary>
         /// <param name="attaquants">Déclencheurs de la bataille</param>
         /// <param name="attaqués">Autres participants de la bataille dont le montre est à son lieu de naissance</param>
-        private void BattailleAléatoire(Species attaquants, Species attaqués, byte nbAttaquants, byte nbAttaqués, Coord lieu)
+        private void BatailleAléatoire(Species attaquants, Species attaqués, byte nbAttaquants, byte nbAttaqués, Coord lieu)
         {
             // The caller must pass counts below the sure-win threshold; otherwise ExecuteAttack
             // should have resolved it directly.
@@ -385,7 +385,7 @@ namespace VampiresVSWerewolves
                         dest.Occurrences += nb;
                     }
                     else // bataille aléatoire
-                        BattailleAléatoire(player, dest.Content, nb, dest.Occurrences, to);
+                        BatailleAléatoire(player, dest.Content, nb, dest.Occurrences, to);
                     break;
                 /* Attaque contre les vampires */
                 case Species.Vampires:
@@ -398,7 +398,7 @@ namespace VampiresVSWerewolves
                         dest.Occurrences = nb;
                     }
                     else // bataille aléatoire
-                        BattailleAléatoire(player, dest.Content, nb, dest.Occurrences, to);
+                        BatailleAléatoire(player, dest.Content, nb, dest.Occurrences, to);
                     break;
 
                 case Species.WereWolves:
@@ -409,7 +409,7 @@ namespace VampiresVSWerewolves
                         dest.Occurrences = nb;
                     }
                     else // bataille aléatoire
-                        BattailleAléatoire(player, dest.Content, nb, dest.Occurrences, to);
+                        BatailleAléatoire(player, dest.Content, nb, dest.Occurrences, to);
                     break;
 
                 default:

@@ -274,7 +274,7 @@ namespace VampiresVSWerewolves
                     // 0 = socket
                     // 1 = humain ou loup-garou
                     // 2 = indice joueur
-                    Thread t = new Thread(RoutineInitalisationPlayer);
+                    Thread t = new Thread(RoutineInitialisationPlayer);
                     t.Name = "Initialisation du player " + (i + 1);
                     Species specie = Species.None;
 
@@ -315,7 +315,7 @@ namespace VampiresVSWerewolves
         /// <summary>
         /// Routine pour la négociation initiale avec le client.
         /// </summary>
-        private void RoutineInitalisationPlayer(Object parameters)
+        private void RoutineInitialisationPlayer(Object parameters)
         {
             Socket socket = (Socket)(((Object[])parameters)[0]);
             Species espèce = (Species)(((Object[])parameters)[1]);

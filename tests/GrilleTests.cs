@@ -74,7 +74,7 @@ namespace VampiresVSWerewolves
             Assert.Equal(new[] { new Coord(2, 2), new Coord(0, 4), new Coord(5, 0) }, g.HumansHomesCoordinates);
             Assert.Equal(Species.Humans, g.Cells[5, 0].Content);
             Assert.Equal(3, g.Cells[5, 0].Occurrences);
-            Assert.True(g.Cells[5, 4].IsWereWolvessHome);
+            Assert.True(g.Cells[5, 4].IsWereWolvesHome);
             TotauxCohérents(g);
 
             string path = Fichier("<?xml version=\"1.0\"?>\n<Map Rows=\"3\" Columns=\"3\">" + V4_W2 + "</Map>");
