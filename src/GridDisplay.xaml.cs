@@ -112,7 +112,7 @@ namespace VampiresVSWerewolves
                             default: 
                                 break;
                         }
-                        FormattedText txt = new FormattedText(cell.Occurrences.ToString(), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial"), 1.8 * Math.Min(rayon, rayon), typeColor);
+                        FormattedText txt = new FormattedText(cell.Occurrences.ToString(), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial"), 1.8 * rayon, typeColor);
                         drawingContext.DrawText(txt, new Point(posX - txt.Width / 2, posY - txt.Height / 2));
                     }
                 }

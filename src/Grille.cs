@@ -258,8 +258,8 @@ namespace VampiresVSWerewolves
             src.Occurrences -= nb;
             if (src.Occurrences == 0)
                 src.Content = Species.None;
-            _updates.Add(new Coord(from.X, from.Y));
-            _updates.Add(new Coord(to.X, to.Y));
+            _updates.Add(from);
+            _updates.Add(to);
             // Merging into an own or empty cell changes no totals, since the pieces stay on the
             // board.
             if (dest.IsEmpty || dest.Content == player) // pas d'attaque, mais un simple déplacement de pions
@@ -294,17 +294,16 @@ namespace VampiresVSWerewolves
             // Against humans it is attackers/defenders, e.g. 3 against 5 gives 0.6; against
             // monsters it is two thirds of the ratio, e.g. 4 against 4 gives about 0.67.
             if (attaqués == Species.Humans)
-                probabilitéPerte = (double)nbAttaquants / (double)nbAttaqués;
+                probabilitéPerte = (double)nbAttaquants / nbAttaqués;
             else
                 probabilitéPerte = (2.0 / 3.0) * nbAttaquants / nbAttaqués;
 
             Species espèceGagnante = Species.None, espèceBattue = Species.None;
             byte nbGagnant = 0, nbBattu = 0;
-            double nb = rand.NextDouble();
 
             // The attackers win when the draw falls below that chance, and the whole losing side is
             // removed from its total.
-            if (nb < probabilitéPerte)
+            if (rand.NextDouble() < probabilitéPerte)
             {
                 espèceGagnante = attaquants;
                 nbGagnant = nbAttaquants;

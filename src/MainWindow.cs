@@ -465,8 +465,6 @@ namespace VampiresVSWerewolves
 
             List<byte> lBuilder = new List<byte>();
 
-            string name1 = string.Empty;
-
             if (savePartie != null) {
                 savePartie.WriteLine("BEGIN");
             }
@@ -489,7 +487,7 @@ namespace VampiresVSWerewolves
                 // On prévient
                 try {
                     this.Dispatcher.Invoke(new Action(() => {
-                        this.Storyboards[coup % NB_PLAYERS].Begin(this, true);
+                        this.Storyboards[player].Begin(this, true);
                         this.Storyboards[(coup + 1) % NB_PLAYERS].Stop(this);
                     }), null);
 
@@ -753,7 +751,7 @@ namespace VampiresVSWerewolves
             }), null);
 
             // S'il n'y a pas de vainqueur, on compare le nb de la pop
-            if ((byte)vainqueur == 0) {
+            if (vainqueur == Species.None) {
                 if (Grille.VampiresCount < Grille.WerewolvesCount) {
                     vainqueur = Species.WereWolves;
                 }
